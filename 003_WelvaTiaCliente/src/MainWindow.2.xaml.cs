@@ -123,8 +123,9 @@ public partial class MainWindow
             StatusText.Text = statusMessage;
             RequestButton.IsEnabled = false;
             ValidateCnpjButton.IsEnabled = false;
+            // Scheduled from the UI thread, so the reconnect's continuations come back to it.
+            _ = ScheduleReconnectAsync();
         });
-        _ = ScheduleReconnectAsync();
     }
 
     private async Task ReceiveLoopAsync(ClientWebSocket socket)
@@ -206,6 +207,38 @@ public partial class MainWindow
 
         switch (type)
         {
+            case "agent-registered":
+                _screenFrameBinaryV1 = root.TryGetProperty("binaryFrames", out var binaryFrames) && binaryFrames.ValueKind == JsonValueKind.True;
+                _screenTileBinaryV1 = root.TryGetProperty("tileFrames", out var tileFrames) && tileFrames.ValueKind == JsonValueKind.True;
+                if (root.TryGetProperty("maxTransferBytes", out var maxTransfer) && maxTransfer.TryGetInt64(out var maxTransferBytes) && maxTransferBytes > 0)
+                    _serverMaxTransferBytes = maxTransferBytes;
+                _registered = true;
+                HideReconnectOverlay();
+                SetConnectionState(true, "Online");
+                StatusText.Text = "Conectado à central Orbis. Informe o CNPJ da empresa para solicitar suporte.";
+                ValidateCnpjButton.IsEnabled = true;
+                RequestButton.IsEnabled = _validatedCnpj is not null && _currentSessionId is null;
+                break;
+
+            case "queue-position":
+                await HandleQueuePositionAsync(root);
+                break;
+
+            case "network-probe":
+                await ReplyToNetworkProbeAsync(root);
+                break;
+
+            case "local-input-block-state":
+                await HandleLocalInputBlockStateAsync(root);
+                break;
+
+            case "supervisor-state":
+                if (!IsCurrentSessionMessage(root)) break;
+                _supervisorViewing = root.TryGetProperty("viewing", out var viewing) && viewing.ValueKind == JsonValueKind.True;
+                _supervisorControlEnabled = root.TryGetProperty("controlEnabled", out var controlEnabled) && controlEnabled.ValueKind == JsonValueKind.True;
+                UpdateActiveAccessText();
+                break;
+
             case "agent-session-restored":
                 await HandleRestoredSessionAsync(root);
                 break;
@@ -293,8 +326,32 @@ public partial class MainWindow
                 await HandleFolderCreateAsync(root);
                 break;
 
-            case "file-list":
-                await HandleFileListRequestAsync(root);
+            case "file-list" when ActiveSessionId(root) is { } fileSessionId:
+                await HandleFileListRequestAsync(root, fileSessionId);
+                break;
+
+            case "file-download-start" when ActiveSessionId(root) is { } fileSessionId:
+                StartFileDownload(root, fileSessionId);
+                break;
+
+            case "file-download-ack":
+                HandleFileDownloadAck(root);
+                break;
+
+            case "file-upload-start" when ActiveSessionId(root) is { } fileSessionId:
+                await HandleFileUploadStartAsync(root, fileSessionId);
+                break;
+
+            case "file-upload-chunk" when ActiveSessionId(root) is { } fileSessionId:
+                await HandleFileUploadChunkAsync(root, fileSessionId);
+                break;
+
+            case "file-upload-complete" when ActiveSessionId(root) is { } fileSessionId:
+                await HandleFileUploadCompleteAsync(root, fileSessionId);
+                break;
+
+            case "file-cancel":
+                HandleFileCancel(root);
                 break;
 
             case "file-upload":
@@ -671,6 +728,7 @@ public partial class MainWindow
         _remoteCts?.Cancel();
         _remoteCts?.Dispose();
         _remoteCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+        StartFileManager();
         // The tile pipeline needs both the server's request and the binary tile capability flag;
         // without the flag a tile-batch request falls back to the latest-frame pipeline.
         var useTilePipeline = _screenTileBinaryV1 && string.Equals(capturePipeline, "tile-batch-v1", StringComparison.OrdinalIgnoreCase);

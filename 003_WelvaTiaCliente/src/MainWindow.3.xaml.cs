@@ -53,14 +53,15 @@ namespace WelvaTia.Cliente;
 
 public partial class MainWindow
 {
-    private async Task SendAsync(object payload)
+    private Task SendAsync(object payload) => SendAsync(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(payload)), WebSocketMessageType.Text);
+
+    private async Task SendAsync(byte[] bytes, WebSocketMessageType messageType)
     {
         // Keep the socket seen before the lock so the check inside it can tell whether a reconnect
         // swapped the connection while this call waited.
         var socket = _socket;
         // Throws before taking the lock, so a socket that was never open is not invalidated here.
         if (socket?.State != WebSocketState.Open) throw new InvalidOperationException("WebSocket não conectado.");
-        var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(payload));
         // One send at a time: WebSocket allows only one outstanding SendAsync, so concurrent
         // callers would corrupt frames without this lock.
         await _sendLock.WaitAsync(_cts.Token);
@@ -71,7 +72,7 @@ public partial class MainWindow
             if (!ReferenceEquals(_socket, socket) || socket.State != WebSocketState.Open)
                 throw new InvalidOperationException("A conexão foi substituída antes do envio.");
 
-            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts.Token);
+            await socket.SendAsync(new ArraySegment<byte>(bytes), messageType, true, _cts.Token);
         }
         catch
         {

@@ -1,0 +1,5 @@
+namespace WelvaTia.Cliente;
+
+public partial class App : System.Windows.Application
+{
+}

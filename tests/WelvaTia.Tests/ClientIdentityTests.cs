@@ -15,9 +15,8 @@ public sealed class ClientIdentityTests : IDisposable
 
     public void Dispose()
     {
-        File.Delete(TestEnvironment.SettingsPath);
+        TestEnvironment.CleanUp();
         File.Delete(CompanyPath);
-        Directory.Delete(TestEnvironment.StagingData, recursive: true);
     }
 
     [Fact]

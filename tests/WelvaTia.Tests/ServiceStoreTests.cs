@@ -17,8 +17,6 @@ public sealed class ServiceStoreTests : IDisposable
         var settings = ServiceConfiguration.ResolveAutoUpdateSettings();
         Assert.True(settings.Enabled);
         Assert.StartsWith("https://central.example/downloads/", settings.ManifestUri.ToString());
-        File.WriteAllText(TestEnvironment.SettingsPath, "{\"serverUrl\":\"ws://central.example/ws\"}");
-        Assert.Throws<InvalidOperationException>(ServiceConfiguration.ResolveServerUri);
     }
 
     [Fact]

@@ -826,13 +826,7 @@ public partial class MainWindow
             // current, even if the token has not been cancelled.
             while (!cancellationToken.IsCancellationRequested && _remoteSessionActive && _currentSessionId == sessionId)
             {
-                var frame = _screenCapture.CapturePrimaryScreen(maxWidth, jpegQuality);
-                // Chooses the binary frame form only when the server's binary frame flag is set;
-                // otherwise sends the JPEG as base64 inside JSON.
-                if (_screenFrameBinaryV1)
-                    await SendBinaryScreenFrameAsync(sessionId, frame, cancellationToken);
-                else
-                    await SendAsync(new { type = "screen-frame", sessionId, width = frame.Width, height = frame.Height, image = frame.Base64Jpeg, capturedAt = frame.CapturedAt });
+                await SendScreenFrameAsync(sessionId, _screenCapture.CapturePrimaryScreen(maxWidth, jpegQuality), cancellationToken);
                 await Task.Delay(delay, cancellationToken);
             }
         }

@@ -102,7 +102,8 @@ public partial class MainWindow
 
     private async Task SendScreenFrameAsync(string sessionId, ScreenFrame frame, CancellationToken cancellationToken)
     {
-        // The same choice as the legacy loop: binary when the server's flag is set, else base64 JSON.
+        // Chooses the binary frame form only when the server's binary frame flag is set;
+        // otherwise sends the JPEG as base64 inside JSON.
         if (_screenFrameBinaryV1)
             await SendBinaryScreenFrameAsync(sessionId, frame, cancellationToken);
         else

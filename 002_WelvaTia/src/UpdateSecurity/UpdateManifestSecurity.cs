@@ -18,7 +18,7 @@ public sealed record UpdateManifest(
     long ReleaseSequence,
     string SignatureKeyId);
 
-internal sealed record TrustedUpdateKey(string KeyId, UpdateTrustProfile Profile, int Epoch, string PublicKeyPem);
+internal sealed record TrustedUpdateKey(string KeyId, UpdateTrustProfile Profile, int Epoch, string PublicKeyInfo);
 
 /// <summary>
 /// Reads the signed envelope {keyId, payload, signature}: payload is the base64 manifest JSON and
@@ -57,7 +57,7 @@ public static class UpdateManifestSecurity
         var payload = Convert.FromBase64String(root.GetProperty("payload").GetString() ?? "");
         var signature = Convert.FromBase64String(root.GetProperty("signature").GetString() ?? "");
         using var ecdsa = ECDsa.Create();
-        ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key.PublicKeyPem), out _);
+        ecdsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(key.PublicKeyInfo), out _);
         if (!ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
             throw new InvalidDataException("Assinatura do manifesto de atualização inválida.");
 

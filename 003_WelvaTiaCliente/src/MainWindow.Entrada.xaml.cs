@@ -19,8 +19,7 @@ public partial class MainWindow
     /// </summary>
     private async Task HandleCommandRequestAsync(JsonElement root)
     {
-        if (!IsCurrentSessionMessage(root)) return;
-        var sessionId = root.Text("sessionId");
+        if (ActiveSessionId(root) is not { } sessionId) return;
         var executionId = root.Text("executionId");
         var scriptId = root.Text("scriptId");
         var shell = root.Text("shell");

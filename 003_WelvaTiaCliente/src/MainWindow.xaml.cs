@@ -360,11 +360,13 @@ public partial class MainWindow
             throw new InvalidOperationException("Canal de arquivos desconectado.");
         var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(payload));
         // A `WebSocket` allows only one send at a time. The lock serializes chunks,
-        // acknowledgements and errors from parallel transfers on the file channel.
+        // acknowledgements and errors from parallel transfers with every other send on the shared
+        // socket. The write runs under the connection's token: a cancelled write aborts the socket,
+        // so a cancelled transfer ends after the message in flight and the connection stays open.
         await _fileSendLock.WaitAsync(cancellationToken);
         try
         {
-            await _fileSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, cancellationToken);
+            await _fileSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, _cts.Token);
         }
         finally
         {

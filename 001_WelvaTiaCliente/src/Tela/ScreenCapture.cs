@@ -62,9 +62,10 @@ internal sealed class ScreenCapture
             parameters.Param[0] = new EncoderParameter(Encoder.Quality, jpegQuality);
             return tiles.Select(tile =>
             {
-                using var part = bitmap.Clone(new Rectangle(tile.X, tile.Y, tile.Width, tile.Height), bitmap.PixelFormat);
+                // A whole-frame tile is encoded from the frame itself, without a copy.
+                using var part = tile == new ScreenTile(0, 0, frame.Width, frame.Height) ? null : bitmap.Clone(new Rectangle(tile.X, tile.Y, tile.Width, tile.Height), bitmap.PixelFormat);
                 using var stream = new MemoryStream();
-                part.Save(stream, JpegCodec, parameters);
+                (part ?? bitmap).Save(stream, JpegCodec, parameters);
                 return stream.ToArray();
             }).ToList();
         }

@@ -212,6 +212,7 @@ internal sealed class ClientAutoUpdateWorker : BackgroundService
             throw new InvalidOperationException("O Windows não iniciou o instalador da atualização.");
         }
         _log.LogInformation("Instalador automático iniciado no processo {ProcessId}.", process.Id);
+        process.Dispose();
         return true;
     }
 

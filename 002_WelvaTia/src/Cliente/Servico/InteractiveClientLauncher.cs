@@ -278,25 +278,23 @@ internal static class InteractiveClientLauncher
     }
 
     /// <summary>
-    /// Prefers the physical console session; otherwise, as with remote desktop, takes the first
-    /// active non-zero session in enumeration order.
+    /// Prefers the physical console session while it is active; otherwise, as with remote desktop
+    /// while the console shows the logon screen, takes the first active non-zero session in
+    /// enumeration order.
     /// </summary>
     private static uint FindActiveSessionId()
     {
         var console = WTSGetActiveConsoleSessionId();
-        if (console != InvalidSessionId && console != 0)
-        {
-            return console;
-        }
 
         // Version must be 1 for this call; the buffer it returns is released in the finally block
         // below.
         if (!WTSEnumerateSessions(WtsCurrentServerHandle, 0, 1, out var sessionPointer, out var count) ||
             sessionPointer == IntPtr.Zero)
         {
-            return InvalidSessionId;
+            return console;
         }
 
+        var firstActive = InvalidSessionId;
         try
         {
             var itemSize = Marshal.SizeOf<WtsSessionInfo>();
@@ -310,7 +308,15 @@ internal static class InteractiveClientLauncher
                     continue;
                 }
 
-                return (uint)item.SessionId;
+                if ((uint)item.SessionId == console)
+                {
+                    return console;
+                }
+
+                if (firstActive == InvalidSessionId)
+                {
+                    firstActive = (uint)item.SessionId;
+                }
             }
         }
         finally
@@ -318,7 +324,7 @@ internal static class InteractiveClientLauncher
             WTSFreeMemory(sessionPointer);
         }
 
-        return InvalidSessionId;
+        return firstActive;
     }
 
     private static readonly nint WtsCurrentServerHandle = IntPtr.Zero;

@@ -386,17 +386,17 @@ public partial class MainWindow
                 _chatSessionId = _currentSessionId;
                 var firstName = root.GetProperty("technicianName").GetString() ?? "Técnico";
                 var initiallyAuthorized = root.GetProperty("technicianInitiallyAuthorized").GetBoolean();
-                // When the technician was already authorized, both flags are set so no new consent
-                // prompt appears; otherwise the technician name stays empty until the user
-                // answers.
-                _initialPreauthorizationGranted = initiallyAuthorized;
-                _initialPreauthorizationAnswered = initiallyAuthorized;
-                _activeTechnicianName = _initialPreauthorizationGranted ? firstName : "";
+                // When the technician was already authorized, both flags are set after the consent
+                // state is reset so no new consent prompt appears; otherwise the technician name
+                // stays empty until the user answers.
+                _activeTechnicianName = initiallyAuthorized ? firstName : "";
                 _assistantTechnicians.Clear();
                 await Dispatcher.InvokeAsync(() =>
                 {
                     ShowEmbeddedChat(firstName);
                     ResetConsentState();
+                    _initialPreauthorizationGranted = initiallyAuthorized;
+                    _initialPreauthorizationAnswered = initiallyAuthorized;
                     if (_initialPreauthorizationGranted)
                     {
                         ConsentPanel.Visibility = Visibility.Visible;

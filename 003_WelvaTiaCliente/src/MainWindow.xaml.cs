@@ -285,9 +285,10 @@ public partial class MainWindow
     private async Task HandleFileUploadCompleteAsync(JsonElement root, string sessionId)
     {
         var transferId = root.TryGetProperty("transferId", out var transferElement) ? transferElement.GetString() : null;
-        // The transfer is removed before the checks, so a repeated completion message for the same
-        // `transferId` finds nothing and returns.
-        if (string.IsNullOrWhiteSpace(transferId) || !_incomingUploads.TryRemove(transferId, out var transfer) || transfer.SessionId != sessionId) return;
+        // A completion under another session leaves the upload alone, as a chunk does. Otherwise the
+        // transfer is removed before the size checks, so a repeated completion message for the
+        // same `transferId` finds nothing and returns.
+        if (string.IsNullOrWhiteSpace(transferId) || !_incomingUploads.TryGetValue(transferId, out var found) || found.SessionId != sessionId || !_incomingUploads.TryRemove(transferId, out var transfer)) return;
         try
         {
             // Completion requires the exact declared size. Fewer bytes leave the temporary file

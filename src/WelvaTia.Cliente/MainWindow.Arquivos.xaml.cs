@@ -11,7 +11,6 @@ public partial class MainWindow
     // ==================== gerenciador de arquivos ====================
 
     private const int FileChunkBytes = 256 * 1024;
-    // Also the default keyframe interval of the tile pipeline, in milliseconds (1000..30000).
     private const int MaxDirectoryEntries = 5000;
     private const long MaxConfigurableTransferMb = 1024;
     // Replaced by the server's `maxTransferBytes` when it registers this computer.

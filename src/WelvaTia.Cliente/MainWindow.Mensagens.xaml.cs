@@ -688,7 +688,7 @@ public partial class MainWindow
         var fps = 10;
         var capturePipeline = "legacy";
         var tileSize = 128;
-        var keyframeIntervalMs = MaxDirectoryEntries;
+        var keyframeIntervalMs = 5000;
         var tileFallbackPercent = 45;
         // Every capture value sent by the server is clamped; for example fps 30 becomes 10 and
         // jpegQuality 50 becomes 90. Values of the wrong JSON type keep the defaults above.

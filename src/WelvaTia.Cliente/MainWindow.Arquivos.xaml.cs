@@ -16,9 +16,6 @@ public partial class MainWindow
     // Replaced by the server's `maxTransferBytes` when it registers this computer.
     private long _serverMaxTransferBytes = 100L * 1024 * 1024;
 
-    // The file messages ride the main socket and its send lock, so one send runs at a time.
-    private ClientWebSocket? _fileSocket => _socket;
-    private SemaphoreSlim _fileSendLock => _sendLock;
     // Lives while a remote session is active: StartFileManager opens it, StopFileTransfers ends it.
     private CancellationTokenSource? _fileManagerCts;
     private readonly ConcurrentDictionary<string, CancellationTokenSource> _fileTransferCancellations = new();

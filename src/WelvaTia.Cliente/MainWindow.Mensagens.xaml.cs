@@ -444,7 +444,7 @@ public partial class MainWindow
             {
                 _chatSessionId = sessionId;
                 ShowEmbeddedChat(technicianName);
-                if (_chatSocket?.State != WebSocketState.Open)
+                if (_socket?.State != WebSocketState.Open)
                 {
                     ChatStateText.Text = "Reconectando";
                     ChatStateText.Foreground = new SolidColorBrush(Color.FromRgb(82, 96, 121));

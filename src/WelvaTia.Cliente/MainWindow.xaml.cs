@@ -357,21 +357,21 @@ public partial class MainWindow
     {
         // If the channel is closed, this throws. Callers in catch blocks can therefore fail too,
         // which is why the download error send has its own catch.
-        if (_fileSocket?.State != WebSocketState.Open)
+        if (_socket?.State != WebSocketState.Open)
             throw new InvalidOperationException("Canal de arquivos desconectado.");
         var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(payload));
         // A `WebSocket` allows only one send at a time. The lock serializes chunks,
         // acknowledgements and errors from parallel transfers with every other send on the shared
         // socket. The write runs under the connection's token: a cancelled write aborts the socket,
         // so a cancelled transfer ends after the message in flight and the connection stays open.
-        await _fileSendLock.WaitAsync(cancellationToken);
+        await _sendLock.WaitAsync(cancellationToken);
         try
         {
-            await _fileSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, _cts.Token);
+            await _socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, endOfMessage: true, _cts.Token);
         }
         finally
         {
-            _fileSendLock.Release();
+            _sendLock.Release();
         }
     }
 

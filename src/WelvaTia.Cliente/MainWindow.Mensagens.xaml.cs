@@ -384,16 +384,16 @@ public partial class MainWindow
                 // A null sessionId in the result keeps the previous session id.
                 _currentSessionId = root.GetProperty("sessionId").GetString() ?? _currentSessionId;
                 _chatSessionId = _currentSessionId;
-                var firstName = root.GetProperty("technicianName").GetString() ?? "Técnico";
+                var technicianName = root.GetProperty("technicianName").GetString() ?? "Técnico";
                 var initiallyAuthorized = root.GetProperty("technicianInitiallyAuthorized").GetBoolean();
                 // When the technician was already authorized, both flags are set after the consent
                 // state is reset so no new consent prompt appears; otherwise the technician name
                 // stays empty until the user answers.
-                _activeTechnicianName = initiallyAuthorized ? firstName : "";
+                _activeTechnicianName = initiallyAuthorized ? technicianName : "";
                 _assistantTechnicians.Clear();
                 await Dispatcher.InvokeAsync(() =>
                 {
-                    ShowEmbeddedChat(firstName);
+                    ShowEmbeddedChat(technicianName);
                     ResetConsentState();
                     _initialPreauthorizationGranted = initiallyAuthorized;
                     _initialPreauthorizationAnswered = initiallyAuthorized;
@@ -406,7 +406,7 @@ public partial class MainWindow
                         ConsentActionsPanel.Visibility = Visibility.Collapsed;
                     }
                     else ShowInitialConsentPanel();
-                    StatusText.Text = (_initialPreauthorizationGranted ? firstName + " está no chamado e o acesso já estava liberado." : "Chat iniciado. Escolha SIM ou NÃO na janela de liberação do acesso remoto.") + " O atendimento com compartilhamento de tela ocultará a janela desta página para evitar o efeito espelho/loop; o chat continuará disponível.";
+                    StatusText.Text = (_initialPreauthorizationGranted ? technicianName + " está no chamado e o acesso já estava liberado." : "Chat iniciado. Escolha SIM ou NÃO na janela de liberação do acesso remoto.") + " O atendimento com compartilhamento de tela ocultará a janela desta página para evitar o efeito espelho/loop; o chat continuará disponível.";
                     RequestButton.IsEnabled = false;
                 });
                 break;

@@ -587,7 +587,7 @@ public partial class MainWindow
     {
         // A central também pode enviar a configuração de gravação junto com a fila
         // ou sozinha; neste último caso nada mais é processado.
-        if (root.TryGetProperty("recordingSettingsOnly", out var preSessionState) && preSessionState.ValueKind == JsonValueKind.True)
+        if (root.TryGetProperty("recordingSettingsOnly", out var recordingSettingsOnly) && recordingSettingsOnly.ValueKind == JsonValueKind.True)
         {
             // A message carrying only recording settings must not affect the queue panel.
             await Dispatcher.InvokeAsync(() => ApplyRecordingConfiguration(root));

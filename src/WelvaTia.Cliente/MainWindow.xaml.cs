@@ -444,7 +444,6 @@ public partial class MainWindow
 
         // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW
         const uint activateFlags = 0x0001 | 0x0002 | 0x0010 | 0x0040;
-        var insertAfter = HwndTopmost;
         bool temporaryTopmostApplied = false;
         bool topmostRestored = false;
         try
@@ -452,7 +451,7 @@ public partial class MainWindow
             // Traz a janela para o topo temporariamente e tenta ativá-la.
             temporaryTopmostApplied = SetWindowPos(
                 handle,
-                insertAfter,
+                HwndTopmost,
                 0, 0, 0, 0,
                 activateFlags);
             SetForegroundWindow(handle);
